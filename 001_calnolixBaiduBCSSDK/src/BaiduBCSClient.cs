@@ -88,15 +88,36 @@ namespace calnolix.BaiduBCS.SDK
         }
 
         /// <summary>
+        /// 创建指定地址与 Http 方式的 HttpWebRequest
+        /// </summary>
+        /// <param name="url">请求地址</param>
+        /// <param name="httpVerb">服务所用 Http 方式</param>
+        /// <returns>HttpWebRequest 对象</returns>
+        protected HttpWebRequest CreateHttpWebRequest(string url, string httpVerb)
+        {
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = httpVerb;
+
+            // PUT and POST send "Content-Length: 0" when no body follows; a body written later
+            // sets its own length.
+            if (httpVerb == "PUT" || httpVerb == "POST")
+            {
+                request.ContentLength = 0;
+            }
+
+            return request;
+        }
+
+        /// <summary>
         /// 在 Http 回复状态不为 OK 时候抛出异常
         /// </summary>
         /// <param name="statusCode">Http 回复状态</param>
         /// <param name="message">内容信息</param>
         protected void TryThrowExceptionByStatusCode(HttpStatusCode statusCode, string message)
         {
-            // Only 200 counts as success. Every other status, including 206 Partial Content and
-            // 304 Not Modified, throws with the numeric code and the response text.
-            if (statusCode != HttpStatusCode.OK)
+            // 200 and the 206 Partial Content of a ranged download count as success. Every other
+            // status, including 304 Not Modified, throws with the numeric code and the response text.
+            if (statusCode != HttpStatusCode.OK && statusCode != HttpStatusCode.PartialContent)
             {
                 throw new InvalidOperationException(string.Format("Http status: {0} ({1}), Message: {2}", statusCode.ToString(), (int)statusCode, message));
             }
@@ -337,12 +358,12 @@ namespace calnolix.BaiduBCS.SDK
 
                 string fromFeatureUrl = CreateFeatureUrl(copyRequest);
 
-                // The request URL is the source path, but the signature covers the destination
+                // The request goes to the destination path, and the signature covers the destination
                 // bucket and object.
-                HttpWebRequest request = this.CreateHttpRequest(fromFeatureUrl, "PUT",
+                HttpWebRequest request = this.CreateHttpRequest(CreateFeatureUrl(copyRequest.NewBucketName, copyRequest.NewObjectName), "PUT",
                     copyRequest.NewBucketName, copyRequest.NewObjectName);
 
-                // The copy source is sent as a full absolute URL built from the same source path.
+                // The copy source is sent as a full absolute URL built from the source path.
                 this.FillHttpRequestHeader(request, "x-bs-copy-source", baseServiceUrl + fromFeatureUrl);
                 // This header is skipped when MD5MatchRequired is blank, so the copy is then
                 // unconditional.
@@ -538,7 +559,6 @@ namespace calnolix.BaiduBCS.SDK
                         }
 
                         stream.Read(currentUploadBytes, 0, currentWriteLength);
-                        stream.Flush();
 
                         StorageObjectUploadRequest req = new StorageObjectUploadRequest()
                         {
@@ -663,7 +683,19 @@ namespace calnolix.BaiduBCS.SDK
                     downloadRequest.BucketName, downloadRequest.ObjectName);
 
                 // The Range, If-None-Match and version headers are each sent only when non-blank.
-                this.FillHttpRequestHeader(request, "Range", downloadRequest.DataRange);
+                // HttpWebRequest takes Range only through AddRange: "bytes=a-b", or "bytes=a-" to the end.
+                if (!string.IsNullOrWhiteSpace(downloadRequest.DataRange))
+                {
+                    string[] range = downloadRequest.DataRange.Substring(downloadRequest.DataRange.IndexOf('=') + 1).Split('-');
+                    if (string.IsNullOrWhiteSpace(range[1]))
+                    {
+                        request.AddRange(range[0].ToInt64());
+                    }
+                    else
+                    {
+                        request.AddRange(range[0].ToInt64(), range[1].ToInt64());
+                    }
+                }
                 this.FillHttpRequestHeader(request, "If-None-Match", downloadRequest.MD5Match);
                 this.FillHttpRequestHeader(request, "x-bs-version", downloadRequest.Version);
 

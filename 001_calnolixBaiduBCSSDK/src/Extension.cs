@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
 using System.Text;
 
 namespace calnolix.BaiduBCS.SDK
@@ -172,6 +174,94 @@ namespace calnolix.BaiduBCS.SDK
         public static byte[] ToBytes(this System.IO.Stream stream)
         {
             return ReadStreamToBytes(stream, true);
+        }
+
+        public static void FillFileData(this HttpWebRequest request, Dictionary<string, string> formFields, Dictionary<string, byte[]> files)
+        {
+            // Each file part takes the ContentType set on the request before this call.
+            string boundary = "----" + DateTime.Now.Ticks.ToString("x");
+            string fileContentType = request.ContentType;
+
+            using (var body = new System.IO.MemoryStream())
+            {
+                Action<string> writeText = text =>
+                {
+                    byte[] textBytes = Encoding.UTF8.GetBytes(text);
+                    body.Write(textBytes, 0, textBytes.Length);
+                };
+
+                if (formFields != null)
+                {
+                    foreach (var field in formFields)
+                    {
+                        writeText(string.Format("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"\r\n\r\n{2}\r\n", boundary, field.Key, field.Value));
+                    }
+                }
+
+                if (files != null)
+                {
+                    foreach (var file in files)
+                    {
+                        writeText(string.Format("--{0}\r\nContent-Disposition: form-data; name=\"{1}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n", boundary, file.Key, fileContentType));
+                        body.Write(file.Value, 0, file.Value.Length);
+                        writeText("\r\n");
+                    }
+                }
+
+                writeText("--" + boundary + "--\r\n");
+                request.ContentType = "multipart/form-data; boundary=" + boundary;
+                request.WriteBody(body.ToArray());
+            }
+        }
+
+        public static void FillData(this HttpWebRequest request, string method, string data)
+        {
+            request.Method = method;
+            request.WriteBody(Encoding.UTF8.GetBytes(data.GetStringValue()));
+        }
+
+        private static void WriteBody(this HttpWebRequest request, byte[] bytes)
+        {
+            request.ContentLength = bytes.Length;
+            using (var stream = request.GetRequestStream())
+            {
+                stream.Write(bytes, 0, bytes.Length);
+            }
+        }
+
+        public static string ReadResponseAsText(this HttpWebRequest request, Encoding encoding, out HttpStatusCode statusCode)
+        {
+            WebHeaderCollection headers;
+            return request.ReadResponseAsText(encoding, out statusCode, out headers);
+        }
+
+        public static string ReadResponseAsText(this HttpWebRequest request, Encoding encoding, out HttpStatusCode statusCode, out WebHeaderCollection headers)
+        {
+            return (encoding ?? Encoding.UTF8).GetString(request.ReadResponseAsBytes(out statusCode, out headers));
+        }
+
+        /// <summary>
+        /// An error status (4xx, 5xx) is returned with its headers and body, not thrown; a failure
+        /// with no response, such as no connection, is thrown.
+        /// </summary>
+        public static byte[] ReadResponseAsBytes(this HttpWebRequest request, out HttpStatusCode statusCode, out WebHeaderCollection headers)
+        {
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException webException) when (webException.Response != null)
+            {
+                response = (HttpWebResponse)webException.Response;
+            }
+
+            using (response)
+            {
+                statusCode = response.StatusCode;
+                headers = response.Headers;
+                return response.GetResponseStream().ToBytes();
+            }
         }
 #endif
 

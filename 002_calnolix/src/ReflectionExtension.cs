@@ -197,7 +197,7 @@ namespace calnolix
             try
             {
                 var converter = System.ComponentModel.TypeDescriptor.GetConverter(typeof(T));
-                if (converter != null)
+                if (converter != null && converter.CanConvertFrom(typeof(string)))
                 {
                     return (T)converter.ConvertFromString(value);
                 }
