@@ -94,11 +94,11 @@ namespace calnolix.Tests
             Assert.True(method.HasAttribute<MarkedAttribute>());
             Assert.Contains(ReflectionExtension.GetMethodsFromType(typeof(Point)), one => one.Name == "Twice");
 
-            var put = typeof(Point).GetMethod("Twice");
-            Assert.Equal(typeof(int), ReflectionExtension.GetParameterTypeFromMethodInfo(put, 0));
-            Assert.Equal(typeof(int), ReflectionExtension.GetParameterTypeFromMethodInfo(put, "value"));
-            Assert.Null(ReflectionExtension.GetParameterTypeFromMethodInfo(put, 1));
-            Assert.Null(ReflectionExtension.GetParameterTypeFromMethodInfo(put, "other"));
+            var twice = typeof(Point).GetMethod("Twice");
+            Assert.Equal(typeof(int), ReflectionExtension.GetParameterTypeFromMethodInfo(twice, 0));
+            Assert.Equal(typeof(int), ReflectionExtension.GetParameterTypeFromMethodInfo(twice, "value"));
+            Assert.Null(ReflectionExtension.GetParameterTypeFromMethodInfo(twice, 1));
+            Assert.Null(ReflectionExtension.GetParameterTypeFromMethodInfo(twice, "other"));
         }
 
         [Fact]
