@@ -246,7 +246,12 @@ namespace calnolix.Tests
             string filePath = Path.GetTempFileName();
             File.WriteAllText(filePath, "abcdefghij");
 
-            string md5 = client.CreateSuperStorageObject(new StorageObjectIdentity { BucketName = "job-super-file", ObjectName = "file.txt" }, filePath, 4, false);
+            string md5;
+            // Another reader holds the file open; the upload only reads it too.
+            using (new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                md5 = client.CreateSuperStorageObject(new StorageObjectIdentity { BucketName = "job-super-file", ObjectName = "file.txt" }, filePath, 4, false);
+            }
 
             Assert.Equal(ToMD5(Encoding.UTF8.GetBytes("abcdefghij")), md5);
             Assert.Equal("abcdefghij", Download("job-super-file", "file.txt"));

@@ -541,8 +541,9 @@ namespace calnolix.BaiduBCS.SDK
 
                 byte[] currentUploadBytes = new byte[packageSizeInByte];
 
-                // FileMode.Open requires the file to exist, which was already checked above.
-                using (FileStream stream = new FileStream(filePath, FileMode.Open))
+                // FileMode.Open requires the file to exist, which was already checked above. The file
+                // is only read, so a read-only file or one another reader holds open is uploaded too.
+                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     while (lastBytesCount > 0)
                     {

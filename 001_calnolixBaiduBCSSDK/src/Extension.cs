@@ -55,12 +55,12 @@ namespace calnolix.BaiduBCS.SDK
 
         public static long ToJavaScriptMillisecondsDateTime(this DateTime dateTimeObject)
         {
-            return (long)(dateTimeObject - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            return (long)(dateTimeObject.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
         }
 
         public static long ToJavaScriptSecondsDateTime(this DateTime dateTimeObject)
         {
-            return (long)(dateTimeObject - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+            return (long)(dateTimeObject.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
         }
 
         public static DateTime JavaScriptLongMillisecondsToDateTime(this long javaScriptDateTimeTicks, DateTimeKind dateTimeKind = DateTimeKind.Utc)

@@ -59,7 +59,7 @@ namespace calnolix
             {
                 genericParameterTypes.Add(GetType(genericParameterTypeName));
             }
-            genericType = genericTypeModel.MakeGenericType(genericParameterTypes.ToArray());
+            genericType = genericTypeModel?.MakeGenericType(genericParameterTypes.ToArray());
 
             return genericType;
         }
@@ -173,7 +173,7 @@ namespace calnolix
                     {
                         genericTypeNames.Remove(genericTypeNames.Length - 1, 1);
                     }
-                    result = string.Format("{0}<{1}>", type.Name.Remove(type.Name.IndexOf('`')), genericTypeNames.ToString());
+                    result = string.Format("{0}<{1}>", type.Name.Split('`')[0], genericTypeNames.ToString());
                 }
                 else
                 {

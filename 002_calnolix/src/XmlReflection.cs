@@ -171,10 +171,7 @@ namespace calnolix
                     foreach (var parameterNode in methodNode.Elements(XmlNode_ObjectItem))
                     {
                         var parameterValue = ParseToObject(parameterNode, assemblies, throwException);
-                        if (parameterValue != null)
-                        {
-                            methodParameters.Add(parameterValue);
-                        }
+                        methodParameters.Add(parameterValue);
                     }
 
                     ReflectionExtension.InvokeMethod(null, container, methodName, methodParameters.ToArray(), genericTypes.ToArray(), throwException);
@@ -259,7 +256,7 @@ namespace calnolix
                     {
                         returnObject = Activator.CreateInstance(objectType);
                     }
-                    catch
+                    catch when (!throwException)
                     { }
                     if (returnObject != null)
                     {
