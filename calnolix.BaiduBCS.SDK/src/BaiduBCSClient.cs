@@ -421,12 +421,12 @@ namespace calnolix.BaiduBCS.SDK
                     string newFileName = uploadRequest.ObjectName + currentIndex.ToString();
 
                     //创建当前文件
-                    long writeBytesLenth = lastBytesCount > packageSizeInByte ? packageSizeInByte : lastBytesCount;
+                    long writeBytesLength = lastBytesCount > packageSizeInByte ? packageSizeInByte : lastBytesCount;
                     // Full parts reuse one buffer. Only a shorter final part gets a smaller array,
                     // so that no stale bytes are uploaded after its data.
-                    if (writeBytesLenth < currentUploadBytes.Length)
+                    if (writeBytesLength < currentUploadBytes.Length)
                     {
-                        currentUploadBytes = new byte[writeBytesLenth];
+                        currentUploadBytes = new byte[writeBytesLength];
                     }
 
                     // The source offset is the part index times the part size, so parts are
@@ -434,7 +434,7 @@ namespace calnolix.BaiduBCS.SDK
                     Array.Copy(uploadRequest.Bytes,
                         currentIndex * packageSizeInByte,
                         currentUploadBytes, 0,
-                        writeBytesLenth);
+                        writeBytesLength);
 
                     // Parts carry only the content type, cache control and MD5. Download name,
                     // expiry and permission are not set on them.

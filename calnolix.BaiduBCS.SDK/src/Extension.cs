@@ -145,13 +145,13 @@ namespace calnolix.BaiduBCS.SDK
                     }
                 }
 
-                byte[] returenValue = bytes;
+                byte[] returnValue = bytes;
                 if (bytes.Length != readTotal)
                 {
-                    returenValue = new byte[readTotal];
-                    Buffer.BlockCopy(bytes, 0, returenValue, 0, readTotal);
+                    returnValue = new byte[readTotal];
+                    Buffer.BlockCopy(bytes, 0, returnValue, 0, readTotal);
                 }
-                return returenValue;
+                return returnValue;
             }
             finally
             {

@@ -34,10 +34,10 @@ namespace calnolix.BaiduBCS.SDK
 
         public JObject ToJson()
         {
-            var jSOpject = new JObject();
+            var jsObject = new JObject();
             // Shape is {"object_list": {"part_0": {...}, "part_1": {...}}}.
-            jSOpject.Add("object_list", this.ToJson(this.ObjectParts));
-            return jSOpject;
+            jsObject.Add("object_list", this.ToJson(this.ObjectParts));
+            return jsObject;
         }
 
         protected JObject ToJson(StorageObjectIdentity objectIdentity)
